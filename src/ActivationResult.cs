@@ -1,0 +1,13 @@
+using System.Xml.XPath;
+
+namespace Jalvatro
+{
+    public enum ActivationResult
+    {
+        Success,
+        CodeAlreadyInUse,
+        InvalidCode,
+        ConnectFailed,
+        UnknownError
+    }
+}
