@@ -8,6 +8,11 @@ namespace Jalvatro
         CodeAlreadyInUse,
         InvalidCode,
         ConnectFailed,
-        UnknownError
+        UnknownError,
+        Failure,
+        NoMoreLicenses,
+        LicenseDisabledByOwner,
+        SubscriptionExpired,
+        NetworkOrServerFailure
     }
 }

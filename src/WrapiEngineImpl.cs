@@ -440,7 +440,7 @@ namespace Jalvatro
         {
             foreach (object obj in objects)
             {   
-                if (obj != null)
+                if (obj != null && Marshal.IsComObject(obj))
                 {
                     Marshal.ReleaseComObject(obj);
                 }
