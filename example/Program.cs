@@ -1,6 +1,7 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using cdscommon;
 
 namespace Jalvatro.Example
@@ -12,7 +13,7 @@ namespace Jalvatro.Example
 	internal static class Program
 	{
 		private const string Usage = "usage: Example.exe [--proxy auto|HOST:PORT] "
-			+ "version | check FILE... | spam FILE | legit FILE | rating | license | trial | activate URL CODE | cleanup";
+			+ "version | check FILE... | spam FILE | legit FILE | rating | license | trial | activate URL CODE | cleanup | update";
 
 		private static int Main(string[] args)
 		{
@@ -108,6 +109,15 @@ namespace Jalvatro.Example
 					return 0;
 				case "activate":
 					Console.WriteLine("activation: {0}", engine.ActivateLicense(operands[0], Environment.MachineName, operands[1]));
+					return 0;
+				case "update":
+					// The manager has asked for an update at its start; an installed one creates the engine anew.
+					DateTime deadline = DateTime.UtcNow.AddSeconds(30);
+					while (manager.Engine == engine && DateTime.UtcNow < deadline)
+					{
+						Thread.Sleep(100);
+					}
+					Console.WriteLine(manager.Engine == engine ? "no update" : "engine updated and created anew");
 					return 0;
 				default:
 					Console.Error.WriteLine(Usage);

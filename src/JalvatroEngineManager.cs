@@ -4,7 +4,8 @@ namespace Jalvatro
 {
 	/// <summary>
 	/// The start of the engine back end: holds the licence, the last licence status and the proxy
-	/// configuration that the engine reads, and creates the engine.
+	/// configuration that the engine reads, creates the engine, and creates it anew when the engine
+	/// updater has installed a newer one.
 	/// </summary>
 	public class JalvatroEngineManager
 	{
@@ -12,11 +13,23 @@ namespace Jalvatro
 		private LicenseStatus m_lastLicenseStatus = LicenseStatus.Unknown;
 		private ProxyConfiguration m_proxyConfiguration;
 		private IJalvatroEngine m_engine;
+		private WrapiEngineUpdater m_updater;
 
 		public JalvatroEngineManager(ProxyConfiguration proxyConfiguration)
 		{
 			m_proxyConfiguration = proxyConfiguration;
 			m_license = License.Load();
+			m_engine = new WrapiEngineImpl(this);
+
+			m_updater = new WrapiEngineUpdater();
+			m_updater.OnWrapiEngineUpdated = OnWrapiEngineUpdated;
+			m_updater.Start(m_engine.DllVersion);
+		}
+
+		private void OnWrapiEngineUpdated()
+		{
+			// The installer has replaced wrapi.dll.
+			m_engine.Shutdown();
 			m_engine = new WrapiEngineImpl(this);
 		}
 
@@ -44,6 +57,7 @@ namespace Jalvatro
 
 		public void Shutdown()
 		{
+			m_updater.Stop();
 			m_engine.Shutdown();
 		}
 
@@ -53,6 +67,7 @@ namespace Jalvatro
 		public static void PerformCleanup()
 		{
 			WrapiEngineImpl.PerformCleanup();
+			WrapiEngineUpdater.PerformCleanup();
 		}
 	}
 }

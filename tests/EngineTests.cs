@@ -1,9 +1,14 @@
 using System;
+using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.InteropServices;
 using System.Security.Cryptography;
 using System.Text;
+using System.Threading;
 using cdscommon;
+using Microsoft.Win32;
 using Xunit;
 
 // wrapi.config has one place on the machine: the tests take turns.
@@ -14,6 +19,7 @@ namespace Jalvatro.Tests
 	public class EngineTests : IDisposable
 	{
 		private const string SpamMessage = "From: a@example.com\r\nSubject: offer\r\n\r\nCheap pills\r\n";
+		private const string UpdateKey = @"Software\Jalvatro\Update\Products\{2086525B-571A-4EDB-A734-24C25BE5177B}";
 		private const string OtherMessage = "From: b@example.com\r\nSubject: lunch\r\n\r\nSee you at noon\r\n";
 
 		private static readonly string ConfigPath = Path.Combine(
@@ -158,13 +164,51 @@ namespace Jalvatro.Tests
 		}
 
 		[Fact]
-		public void PerformCleanup_RemovesConfiguration()
+		public void PerformCleanup_RemovesConfigurationAndUpdateKey()
 		{
 			WriteConfig("kept", "value");
+			Registry.CurrentUser.CreateSubKey(UpdateKey).Close();
 
 			JalvatroEngineManager.PerformCleanup();
 
 			Assert.False(File.Exists(ConfigPath));
+			Assert.Null(Registry.CurrentUser.OpenSubKey(UpdateKey));
+		}
+
+		[Fact]
+		public void Update_OfferingNewerVersion_CreatesEngineAnew()
+		{
+			TcpListener probe = new TcpListener(IPAddress.Loopback, 0);
+			probe.Start();
+			int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+			probe.Stop();
+
+			ProcessStartInfo startInfo = new ProcessStartInfo(
+				Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "UpdateServer.exe"), port + " 99.0");
+			startInfo.UseShellExecute = false;
+			startInfo.RedirectStandardOutput = true;
+			IWebProxy systemProxy = WebRequest.DefaultWebProxy;
+			using (Process server = Process.Start(startInfo))
+			{
+				try
+				{
+					server.StandardOutput.ReadLine();
+					WebRequest.DefaultWebProxy = new WebProxy("localhost", port);
+					IJalvatroEngine engine = Start();
+
+					for (int wait = 0; wait < 300 && m_manager.Engine == engine; wait++)
+					{
+						Thread.Sleep(100);
+					}
+
+					Assert.NotSame(engine, m_manager.Engine);
+				}
+				finally
+				{
+					WebRequest.DefaultWebProxy = systemProxy;
+					server.Kill();
+				}
+			}
 		}
 	}
 }
