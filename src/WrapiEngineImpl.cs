@@ -478,13 +478,16 @@ namespace Jalvatro
 						asserttype = (int)Razor2AssertTypes.Spam;
 						break;
 					case MessageDisposition.Definite_Phishing:
-						asserttype = (int)Razor2AssertTypes.LegitAuto;
+						asserttype = (int)Razor2AssertTypes.Phishing;
 						break;
 				}
 
-				StringStream streamMessage = new StringStream(rfc822);
-				CMMessage message = m_client.ParseRFC822Message(streamMessage);
-				m_client.AssertMessage((Assertion)asserttype, message, ReportFormat.eReportVersion_CTR2_Lite);
+				using (StringStream streamMessage = new StringStream(rfc822))
+				{
+					CMMessage message = m_client.ParseRFC822Message(streamMessage);
+					m_client.AssertMessage((Assertion)asserttype, message, ReportFormat.eReportVersion_CTR2_Lite);
+					ReleaseComObjects(message);
+				}
 			}
 			catch (Exception ex)
 			{
@@ -811,64 +814,65 @@ namespace Jalvatro
 				{
 					m_persistenceData.Clear();
 
-					XmlReader reader = XmlReader.Create(filename);
-
-					bool inConfig = false;
-					bool inPersistData = false;
-					while (reader.Read())
+					using (XmlReader reader = XmlReader.Create(filename))
 					{
-						if (reader.IsStartElement())
+						bool inConfig = false;
+						bool inPersistData = false;
+						while (reader.Read())
 						{
-							if (reader.Name == "key")
+							if (reader.IsStartElement())
 							{
-								if (inConfig && inPersistData)
+								if (reader.Name == "key")
 								{
-									m_persistenceData[reader.GetAttribute("name")] = reader.ReadString();
+									if (inConfig && inPersistData)
+									{
+										m_persistenceData[reader.GetAttribute("name")] = reader.ReadString();
+									}
+									else
+									{
+										cdsout.LogError("invalid element");
+									}
+								}
+								else if (reader.Name == "wrapiConfig")
+								{
+									inConfig = true;
+								}
+								else if (reader.Name == "persistData")
+								{
+									if (inConfig)
+									{
+										inPersistData = true;
+									}
+									else
+									{
+										cdsout.LogError("invalid element");
+									}
 								}
 								else
 								{
-									cdsout.LogError("invalid element");
-								}
-							}
-							else if (reader.Name == "wrapiConfig")
-							{
-								inConfig = true;
-							}
-							else if (reader.Name == "persistData")
-							{
-								if (inConfig)
-								{
-									inPersistData = true;
-								}
-								else
-								{
-									cdsout.LogError("invalid element");
+									cdsout.LogError("unknown config xml elt : {0}", reader.Name);
 								}
 							}
 							else
 							{
-								cdsout.LogError("unknown config xml elt : {0}", reader.Name);
+								// end elt
+								if (reader.Name == "wrapiConfig")
+								{
+									inConfig = false;
+								}
+								else if (reader.Name == "persistData")
+								{
+									inPersistData = false;
+								}
+								else
+								{
+									cdsout.LogError("unknown config xml elt : {0}", reader.Name);
+								}
 							}
 						}
-						else
-						{
-							// end elt
-							if (reader.Name == "wrapiConfig")
-							{
-								inConfig = false;
-							}
-							else if (reader.Name == "persistData")
-							{
-								inPersistData = false;
-							}
-							else
-							{
-								cdsout.LogError("unknown config xml elt : {0}", reader.Name);
-							}
-						}
-					}
 
-					reader.Close();
+						reader.Close();
+					}
 				}
 			}
 			catch (Exception ex)

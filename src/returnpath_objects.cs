@@ -136,8 +136,11 @@ namespace Jalvatro
                     }
                 }
                 catch { }
-                fs.Close();
-                fs.Dispose();
+                if (fs != null)
+                {
+                    fs.Close();
+                    fs.Dispose();
+                }
                 pipeHandle.Close();
                 pipeHandle.Dispose();
             }

@@ -12,7 +12,7 @@ namespace Jalvatro
         public WrapiEngineUpdatedDelegate OnWrapiEngineUpdated;
 
         private const String WrapiProductCode = "{2086525B-571A-4EDB-A734-24C25BE5177B}";
-        private const String UpdateUrlFormat = "http://update.example/GetMessages.asp?K=Z&L=&P={0}&R={1}&log=0&v=ISUA%204.10&xml=YES HTTP/1.1";
+        private const String UpdateUrlFormat = "http://update.example/GetMessages.asp?K=Z&L=&P={0}&R={1}&log=0&v=ISUA%204.10&xml=YES";
 
         private HttpWebRequest m_updateRequest;
         private HttpWebRequest m_downloadRequest;
@@ -162,6 +162,7 @@ namespace Jalvatro
         {
             StreamReader sr = new StreamReader(m_updateRequest.GetResponse().GetResponseStream());
             String xml = sr.ReadToEnd();
+            sr.Close();
 
             int offset = xml.IndexOf("<z:row");
             if (offset == -1)
@@ -179,7 +180,7 @@ namespace Jalvatro
                 }
             }
 
-            if (!url.ToLower().StartsWith("http"))
+            if (url == null || !url.ToLower().StartsWith("http"))
                 return null;
 
             return url;

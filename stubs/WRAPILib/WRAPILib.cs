@@ -143,7 +143,7 @@ namespace WRAPILib
 		private const int E_ICMCLIENT_INVALID_LICENSE = unchecked((int)0x8004006B);
 		private const int AssertSpam = 1;
 		private const int AssertLegit = 2;
-		private const int AssertLegitAuto = 10;
+		private const int AssertPhishing = 4;
 		private const string ReportKeyPrefix = "report.";
 		private const string AssertionCountKey = "assertions";
 
@@ -204,8 +204,10 @@ namespace WRAPILib
 					report = "spam";
 					break;
 				case AssertLegit:
-				case AssertLegitAuto:
 					report = "legit";
+					break;
+				case AssertPhishing:
+					report = "phishing";
 					break;
 				default:
 					throw new COMException("no report for assertion " + (int)assertion, E_INVALIDARG);
