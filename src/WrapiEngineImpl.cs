@@ -870,8 +870,6 @@ namespace Jalvatro
 								}
 							}
 						}
-
-						reader.Close();
 					}
 				}
 			}
