@@ -23,7 +23,7 @@ namespace Jalvatro
 
         public void Start(String currentVersion)
         {
-            using (cdslog.cdsLogScope cls = cdslog.cdsLogScope.CurrentLogScope)
+            using (cdslog.cdsLogScope.CurrentLogScope)
             {
                 if (m_updateRequest != null || m_downloadRequest != null)
                 {
@@ -54,7 +54,7 @@ namespace Jalvatro
         private void OnWebRequestResult(IAsyncResult result)
         {
 
-            using (cdslog.cdsLogScope cls = cdslog.cdsLogScope.CurrentLogScope)
+            using (cdslog.cdsLogScope.CurrentLogScope)
             {
                 if (result.IsCompleted)
                 {
@@ -103,7 +103,7 @@ namespace Jalvatro
 
         private bool DownloadUpdateAndLaunch()
         {
-            using (cdslog.cdsLogScope cls = cdslog.cdsLogScope.CurrentLogScope)
+            using (cdslog.cdsLogScope.CurrentLogScope)
             {
                 FileStream fileStream = null;
                 WebResponse response = null;
@@ -190,7 +190,7 @@ namespace Jalvatro
         {
             cdscommon.RegistryHelper.DeleteKeyTree(
                                 false,
-                                @"Software\Jalvatro\Update\Products\{2086525B-571A-4EDB-A734-24C25BE5177B}"
+                                @"Software\Jalvatro\Update\Products\" + WrapiProductCode
                                 );
         }
     }
