@@ -80,8 +80,7 @@ namespace Jalvatro
 
         void _ProcessZem(object obj)
         {
-            byte[] rv = obj as byte[];
-            _ProcessZem(rv);
+            _ProcessZem(obj as byte[]);
         }
 
         void _ProcessZem(byte[] data)
@@ -107,9 +106,9 @@ namespace Jalvatro
                 try
                 {
                     fs = new System.IO.FileStream(pipeHandle, System.IO.FileAccess.ReadWrite, 1024, true);
-                    byte[] tempb = BitConverter.GetBytes((uint)RP_PIPE_REQUEST_SYN);
+                    byte[] tempb = BitConverter.GetBytes(RP_PIPE_REQUEST_SYN);
                     fs.Write(tempb, 0, tempb.Length);
-                    tempb = BitConverter.GetBytes((int)data.Length);
+                    tempb = BitConverter.GetBytes(data.Length);
                     fs.Write(tempb, 0, tempb.Length);
                     fs.Write(data, 0, data.Length);
                     fs.Flush();
@@ -118,7 +117,7 @@ namespace Jalvatro
 
                 try
                 {
-                    byte[] tempb = BitConverter.GetBytes((uint)RP_PIPE_REQUEST_SYN);
+                    byte[] tempb = BitConverter.GetBytes(RP_PIPE_REQUEST_SYN);
                     if (fs.Read(tempb, 0, tempb.Length) == tempb.Length)
                     {
                         if (BitConverter.ToUInt32(tempb, 0) == RP_PIPE_REQUEST_SYN)
