@@ -389,7 +389,7 @@ namespace Jalvatro
 				{
 					if (!m_client.IsInitialized)
 					{
-						m_client.Initialize(this as ICMKeyVal);
+						m_client.Initialize(this);
 					}
 
 					CMMessage message = null;
@@ -463,7 +463,7 @@ namespace Jalvatro
 
 				if (!m_client.IsInitialized)
 				{
-					m_client.Initialize(this as ICMKeyVal);
+					m_client.Initialize(this);
 				}
 
 				SyncCredentials();
@@ -509,7 +509,7 @@ namespace Jalvatro
 
 				if (!m_client.IsInitialized)
 				{
-					m_client.Initialize(this as ICMKeyVal);
+					m_client.Initialize(this);
 				}
 
 				SyncCredentials();
@@ -761,9 +761,9 @@ namespace Jalvatro
 		}
         private bool IsUnsupportedWrapiVersion(FileVersionInfo verinfo)
         {
-            Version aVersion = new Version(verinfo.FileMajorPart, verinfo.FileMinorPart, verinfo.FileBuildPart, verinfo.FilePrivatePart);
+            Version wrapiVersion = new Version(verinfo.FileMajorPart, verinfo.FileMinorPart, verinfo.FileBuildPart, verinfo.FilePrivatePart);
             Version thresholdVersion = new Version(MinimumWrapiVersion);
-            return aVersion < thresholdVersion;
+            return wrapiVersion < thresholdVersion;
         }
 		public string DllVersion
 		{
@@ -931,19 +931,19 @@ namespace Jalvatro
 			// If the values aren't different, we don't want to overwrite the key, because that could 
 			// trigger a re-save to the config-file - which would make everything look dirty.
 
-			bool entryExists = false;
+			bool valueUnchanged = false;
 			if (m_persistenceData.ContainsKey(propid))
 			{
 				// Legacy (bad) code checks for null string "" value and compares with string.Empty. I 
 				// just did the same for convenience, I'm not sure if we need it.
-				entryExists = m_persistenceData[propid].Equals(value);
+				valueUnchanged = m_persistenceData[propid].Equals(value);
 			}
 			else
 			{
-				entryExists = value.Length == 0;
+				valueUnchanged = value.Length == 0;
 			}
 
-			if (!entryExists)
+			if (!valueUnchanged)
 			{
 				m_configDirty = true;
 				m_persistenceData[propid] = value;
