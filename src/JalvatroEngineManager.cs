@@ -62,7 +62,7 @@ namespace Jalvatro
 		}
 
 		/// <summary>
-		/// Removes what the engine leaves on the machine (the uninstall job).
+		/// Removes what the engine leaves on the machine, at uninstall.
 		/// </summary>
 		public static void PerformCleanup()
 		{
